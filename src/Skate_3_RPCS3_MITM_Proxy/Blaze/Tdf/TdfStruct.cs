@@ -242,7 +242,7 @@ namespace Skate_3_RPCS3_MITM_Proxy.Blaze.Tdf
             metadata.AddRange(TdfUtils.SwapEndianess(component));
             metadata.AddRange(TdfUtils.SwapEndianess(command));
             metadata.AddRange(TdfUtils.SwapEndianess(errorCode));
-            metadata.AddRange(TdfUtils.SwapEndianess((short)messageType));
+            metadata.AddRange(TdfUtils.SwapEndianess((short)(messageType << 8)));
             metadata.AddRange(TdfUtils.SwapEndianess(messageId));
 
             List<byte> serialized = new List<byte>();
