@@ -1,5 +1,8 @@
 using Skate_3_RPCS3_MITM_Proxy.Blaze.Tdf;
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Tests
@@ -33,6 +36,17 @@ namespace Tests
             return value;
         }
 
+        // The decoder shows each tag in a message box; a timer on this thread closes them.
+        static TdfStruct Decode(byte[] bytes)
+        {
+            using (Timer timer = new Timer { Interval = 20 })
+            {
+                timer.Tick += (sender, e) => Application.OpenForms.Cast<Form>().ToList().ForEach(form => form.Close());
+                timer.Start();
+                return new TdfStruct(bytes);
+            }
+        }
+
         [Fact]
         public void AddAndSerializeWriteThePacket()
         {
@@ -56,6 +70,25 @@ namespace Tests
             tdf.Add("U8", TdfType.UInt8, (byte)7);
 
             Assert.Equal(packet, tdf.Serialize());
+        }
+
+        [Fact]
+        public void DecodedPacketWritesBackTheSameBytes()
+        {
+            TdfStruct tdf = Decode(packet);
+
+            Assert.Equal(new ushort[] { 1, 0xC8, 0, 0x10, 5 }, new ushort[] { tdf.component, tdf.command, tdf.errorCode, tdf.messageType, tdf.messageId });
+            Assert.Equal(packet, tdf.Serialize());
+        }
+
+        [Fact]
+        public void BadPacketsThrow()
+        {
+            Assert.Throws<IndexOutOfRangeException>(() => Decode(packet.Take(packet.Length - 3).ToArray()));
+            byte[] unknownType = packet.Take(16).ToArray();
+            unknownType[1] = 4;
+            unknownType[15] = 0xE0;
+            Assert.Throws<NotImplementedException>(() => Decode(unknownType));
         }
     }
 }

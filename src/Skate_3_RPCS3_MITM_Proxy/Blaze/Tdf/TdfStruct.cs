@@ -220,7 +220,7 @@ namespace Skate_3_RPCS3_MITM_Proxy.Blaze.Tdf
             messageId = BitConverter.ToUInt16(TdfUtils.SwapEndianess(packetBytes.Skip(10).Take(2).ToArray()), 0);
 
             int i = 12;
-            while (i <= tdfLength)
+            while (i < 12 + tdfLength)
             {
                 var test = DeserializeTdfValue(packetBytes, i);
                 i += test.packetLength;
