@@ -79,6 +79,12 @@ namespace Tests
 
             Assert.Equal(new ushort[] { 1, 0xC8, 0, 0x10, 5 }, new ushort[] { tdf.component, tdf.command, tdf.errorCode, tdf.messageType, tdf.messageId });
             Assert.Equal(packet, tdf.Serialize());
+
+            TdfStruct empty = new TdfStruct();
+            empty.Add("ADDR", TdfType.Struct, new TdfStructType());
+            empty.Add("U8", TdfType.UInt8, (byte)7);
+            byte[] bytes = empty.Serialize();
+            Assert.Equal(bytes, Decode(bytes).Serialize());
         }
 
         [Fact]

@@ -103,14 +103,13 @@ namespace Skate_3_RPCS3_MITM_Proxy.Blaze.Tdf
 
                     var terminator = inArray ? 1 : 4;
                     tdfLength = index + terminator;
-                    do
+                    while (packetBytes[tdfLength] != 0)
                     {
                         var blubb = DeserializeTdfValue(packetBytes, tdfLength);
                         structTest.tdfFields.Add(blubb.field);
 
                         tdfLength = tdfLength + blubb.packetLength;
                     }
-                    while (packetBytes[tdfLength] != 0);
 
                     tdfLength++;
 
