@@ -96,8 +96,8 @@ namespace Skate_3_RPCS3_MITM_Proxy.Blaze.Tdf
             {
                 case TdfType.Struct:
                 {
-                    TdfStructType structTest = new TdfStructType();
-                    structTest.tag = tag;
+                    TdfStructType decodedStruct = new TdfStructType();
+                    decodedStruct.tag = tag;
                     
                     MessageBox.Show(tag);
 
@@ -105,16 +105,16 @@ namespace Skate_3_RPCS3_MITM_Proxy.Blaze.Tdf
                     tdfLength = index + terminator;
                     while (packetBytes[tdfLength] != 0)
                     {
-                        var blubb = DeserializeTdfValue(packetBytes, tdfLength);
-                        structTest.tdfFields.Add(blubb.field);
+                        var child = DeserializeTdfValue(packetBytes, tdfLength);
+                        decodedStruct.tdfFields.Add(child.field);
 
-                        tdfLength = tdfLength + blubb.packetLength;
+                        tdfLength = tdfLength + child.packetLength;
                     }
 
                     tdfLength++;
 
                     incrementLength = 0;
-                    decVal = structTest;
+                    decVal = decodedStruct;
                     break;
                 }
                 case TdfType.String:
@@ -148,18 +148,18 @@ namespace Skate_3_RPCS3_MITM_Proxy.Blaze.Tdf
                     decVal = tdfContent.Clone();
                     break;
                 case TdfType.Array:
-                    TdfArrayType arrayTest = new TdfArrayType();
+                    TdfArrayType decodedArray = new TdfArrayType();
                     var arrayMeta = TdfUtils.SplitByte(packetBytes[tdfLength]);
-                    arrayTest.arrayType = (TdfType)arrayMeta.upper;
+                    decodedArray.arrayType = (TdfType)arrayMeta.upper;
                     tdfLength++;
                     for (int i = 0; i < arrayMeta.lower; i++)
                     {
-                        var blubb = DeserializeTdfValue(packetBytes, tdfLength, true);
-                        arrayTest.fields.Add(blubb.field);
-                        tdfLength = tdfLength + (blubb.packetLength - 1);
+                        var element = DeserializeTdfValue(packetBytes, tdfLength, true);
+                        decodedArray.fields.Add(element.field);
+                        tdfLength = tdfLength + (element.packetLength - 1);
                     }
                     tdfLength = tdfLength + 1;
-                    decVal = arrayTest;
+                    decVal = decodedArray;
                     incrementLength = 0;
                     break;
                 case TdfType.Map:
@@ -191,12 +191,12 @@ namespace Skate_3_RPCS3_MITM_Proxy.Blaze.Tdf
                     break;
                 case TdfType.Union:
                     tdfLength += 4;
-                    TdfUnionType unionTest = new TdfUnionType();
-                    var structLength = DeserializeTdfValue(packetBytes, tdfLength);
-                    unionTest.structField = structLength.field;
-                    MessageBox.Show(structLength.field.Tag);
-                    tdfLength += structLength.packetLength;
-                    decVal = unionTest;
+                    TdfUnionType decodedUnion = new TdfUnionType();
+                    var unionMember = DeserializeTdfValue(packetBytes, tdfLength);
+                    decodedUnion.structField = unionMember.field;
+                    MessageBox.Show(unionMember.field.Tag);
+                    tdfLength += unionMember.packetLength;
+                    decVal = decodedUnion;
                     incrementLength = 0;
                     break;
                 default:
@@ -221,9 +221,9 @@ namespace Skate_3_RPCS3_MITM_Proxy.Blaze.Tdf
             int i = 12;
             while (i < 12 + tdfLength)
             {
-                var test = DeserializeTdfValue(packetBytes, i);
-                i += test.packetLength;
-                fields.Add(test.field);
+                var decoded = DeserializeTdfValue(packetBytes, i);
+                i += decoded.packetLength;
+                fields.Add(decoded.field);
             }
         }
 
